@@ -48,14 +48,14 @@ internal class WorkerService : BackgroundService
             {
                 _logger.LogDebug("Executing service at: {time}", DateTimeOffset.Now);
 
-                var token = await _authService.GetIdTokenAsync(throwOnError: false, cancellationToken: stoppingToken).ConfigureAwait(false);
+                var token = await _authService.GetIdTokenAsync(forceRefresh: false, cancellationToken: stoppingToken).ConfigureAwait(false);
                 var config = await _bridgeService.GetConfigurationAsync(token, stoppingToken).ConfigureAwait(false);
                 
                 _bridgeManager.Refresh(config.Proxy, config.BridgeDefinitions);
 
                 // This runs only after the bridges have been refreshed, so an exception earlier in
                 // the poll skips rotation until the next poll.
-                await _authService.ChangePasswordAsync(throwOnError: false, cancellationToken: stoppingToken).ConfigureAwait(false);
+                await _authService.ChangePasswordAsync(force: false, cancellationToken: stoppingToken).ConfigureAwait(false);
             }
             catch (Exception exploded)
             {

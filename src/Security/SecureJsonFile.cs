@@ -51,15 +51,14 @@ public abstract class SecureJsonFile<T> where T : class, new()
 
     public virtual void Destroy(string? filename = default)
     {
-        // Without a filename, nothing is deleted and later saves still write.
-        if (!string.IsNullOrEmpty(filename))
-        {
-            if (File.Exists(filename))
-            {
-                File.Delete(filename);
-            }
+        // Without a filename, the default file that Save writes is deleted. Later saves do nothing.
+        if (string.IsNullOrEmpty(filename)) filename = Filename;
 
-            _destroyed = true;
+        if (File.Exists(filename))
+        {
+            File.Delete(filename);
         }
+
+        _destroyed = true;
     }
 }
