@@ -27,20 +27,21 @@ public class Program
 
             var services = host.Services;
             var serviceManager = services.GetRequiredService<IServiceManager>();
-            Func<Task>? command = args[0] switch
+            // Each command with the exit code of its failure.
+            (Func<Task>? command, int failed) = args[0] switch
             {
-                "install" when args.Length > 1 => () => InstallAsync(services, args[1]),
-                "uninstall" => () => UninstallAsync(services),
-                "start" => () => Task.Run(() => serviceManager.StartService()),
-                "stop" => () => Task.Run(() => serviceManager.StopService()),
-                "status" => () => Task.Run(() => Console.WriteLine(serviceManager.GetServiceState())),
-                _ => null
+                "install" when args.Length > 1 => (() => InstallAsync(services, args[1]), ExitCode.InstallFailed),
+                "uninstall" => (() => UninstallAsync(services), ExitCode.UninstallFailed),
+                "start" => (() => Task.Run(() => serviceManager.StartService()), ExitCode.StartFailed),
+                "stop" => (() => Task.Run(() => serviceManager.StopService()), ExitCode.StopFailed),
+                "status" => (() => Task.Run(() => Console.WriteLine(serviceManager.GetServiceState())), ExitCode.GenericError),
+                _ => ((Func<Task>?)null, ExitCode.InvalidArguments)
             };
 
             if (command == null)
             {
                 Console.WriteLine(Usage);
-                return ExitCode.InvalidArguments;
+                return failed;
             }
 
             try
@@ -51,14 +52,7 @@ public class Program
             catch (Exception exploded)
             {
                 services.GetRequiredService<ILogger<Program>>().LogError(exploded, "The {command} command failed", args[0]);
-                return args[0] switch
-                {
-                    "install" => ExitCode.InstallFailed,
-                    "uninstall" => ExitCode.UninstallFailed,
-                    "start" => ExitCode.StartFailed,
-                    "stop" => ExitCode.StopFailed,
-                    _ => ExitCode.GenericError
-                };
+                return failed;
             }
         }
         catch (Exception exploded)
