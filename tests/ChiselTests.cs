@@ -79,6 +79,11 @@ public class ChiselTests
         manager.Refresh(null, new List<BridgeDefinition> { Bridge("one", chiselPort, 2, 1) });
         Assert.Single(Started("one"));
 
+        // Equal bridges hash alike, and the proxy's credentials stay whole in its address.
+        Assert.Equal(Bridge("one", chiselPort, 2, 1).GetHashCode(), Bridge("one", chiselPort, 2, 1).GetHashCode());
+        var address = new Uri(new ProxyConfiguration { Username = "user", Password = "pa/ss@wo:rd", Server = "localhost", Port = 8888 }.ToChiselParam());
+        Assert.Equal(("localhost", "user:pa/ss@wo:rd"), (address.Host, Uri.UnescapeDataString(address.UserInfo)));
+
         manager.Refresh(null, new List<BridgeDefinition> { Bridge("one", chiselPort, 2, 3) });
         Assert.Equal(2, Started("one").Count);
         Assert.False(StandIns.IsRunning(Started("one")[0]));

@@ -18,7 +18,7 @@ public class ServiceManagerTests
         manager.StartService();
         manager.StopService();
 
-        StandIns.Start("sc.exe", null, "create", "EvveBexBridgeManager", "binPath=", agent.Executable, "start=", "auto", "DisplayName=", "x").process.WaitForExit();
+        StandIns.Start("sc.exe", null, "create", "EvveBexBridgeManager", "binPath=", $"\"{agent.Executable}\"", "start=", "auto", "DisplayName=", "x").process.WaitForExit();
         Assert.Equal(ServiceState.Stopped, manager.GetServiceState());
 
         manager.StartService();

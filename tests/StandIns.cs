@@ -30,7 +30,8 @@ internal static class StandIns
 
     public static string TempFolder()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "agent-tests", Guid.NewGuid().ToString("N"));
+        // A space in the path, as in "Program Files", which the service's binPath must survive.
+        var folder = Path.Combine(Path.GetTempPath(), "agent tests", Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         return folder;
     }

@@ -83,8 +83,20 @@ namespace EvveBex.IdentityBridge.Agent.CognitoAuth
                 throw new InvalidOperationException("The state is invalid, cognito client could be created.");
             }
 
-            var authResponse = await AuthenticateUser(cognitoClient, connection, cancellationToken).ConfigureAwait(false);
+            InitiateAuthResponse authResponse;
+            try
+            {
+                authResponse = await AuthenticateUser(cognitoClient, connection, cancellationToken).ConfigureAwait(false);
+            }
+            catch
+            {
+                // The new client is not kept, so it is released here.
+                cognitoClient.Dispose();
+                throw;
+            }
 
+            // The previous client is replaced, so it is released.
+            _cognitoClient?.Dispose();
             _cognitoClient = cognitoClient;
             _cognitoState.Connection = connection;
             // Tokens are updated and persisted only after a successful sign-in, so the saved state

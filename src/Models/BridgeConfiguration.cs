@@ -27,13 +27,14 @@ public class BridgeDefinition
     public override bool Equals(object obj)
     {
         // Id, Name and InternalHost are compared case-sensitively. ConnectionData must have the
-        // same count before the values are compared.
+        // same count and the same keys before the values are compared.
         if (obj is BridgeDefinition other
             && Id == other.Id
             && Name == other.Name
             && InternalHost == other.InternalHost
             && InternalPort == other.InternalPort
-            && ConnectionData.Count == other.ConnectionData.Count)
+            && ConnectionData.Count == other.ConnectionData.Count
+            && ConnectionData.Keys.All(other.ConnectionData.ContainsKey))
         {
             // ordering is important
             var ourEntries = ConnectionData.OrderBy(c => c.Key).Select(kv => kv.Value);
@@ -54,7 +55,11 @@ public class BridgeDefinition
         hashcode.Add(Name, StringComparer.OrdinalIgnoreCase);
         hashcode.Add(InternalHost, StringComparer.OrdinalIgnoreCase);
         hashcode.Add(InternalPort);
-        hashcode.Add(ConnectionData);
+        foreach (var entry in ConnectionData.OrderBy(c => c.Key))
+        {
+            hashcode.Add(entry.Key, StringComparer.OrdinalIgnoreCase);
+            hashcode.Add(entry.Value, StringComparer.OrdinalIgnoreCase);
+        }
         return hashcode.ToHashCode();
     }
 }

@@ -45,6 +45,7 @@ public class ProxyConfiguration
     public string ToChiselParam()
     {
         var protocol = IsSecure ? "https" : "http";
-        return $"{protocol}://{Username}:{Password}@{Server}:{Port}";
+        // The credentials are escaped, so that an at-sign, colon or slash in them stays in them.
+        return $"{protocol}://{Uri.EscapeDataString(Username ?? "")}:{Uri.EscapeDataString(Password ?? "")}@{Server}:{Port}";
     }
 }

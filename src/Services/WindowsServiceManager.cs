@@ -38,8 +38,9 @@ internal class WindowsServiceManager : IServiceManager
 
         var path = Process.GetCurrentProcess().MainModule!.FileName;
         // sc.exe needs a space after each "option=". binPath is quoted so that an executable path
-        // containing spaces stays one argument.
-        var createCommand =  $"create {ServiceName}  binPath= \"{path}\" start= auto DisplayName= \"{ServiceDisplayName}\"";
+        // containing spaces stays one argument, and its escaped inner quotes are kept in the
+        // registered image path, so that the service manager runs no shorter prefix of it.
+        var createCommand =  $"create {ServiceName}  binPath= \"\\\"{path}\\\"\" start= auto DisplayName= \"{ServiceDisplayName}\"";
         result = ExecuteSc(createCommand);
 
         // This check ignores case. The check in UninstallService does not.
