@@ -108,8 +108,8 @@ namespace EvveBex.IdentityBridge.Agent.CognitoAuth
             if (string.IsNullOrEmpty(username)) throw new ArgumentNullException(nameof(username));
             if (string.IsNullOrEmpty(password)) throw new ArgumentNullException(nameof(password));
 
-            string test = username + ":" + password;
-            char[] charArray = test.ToCharArray();
+            string credentials = username + ":" + password;
+            char[] charArray = credentials.ToCharArray();
             byte[] byteArray = new byte[charArray.Length];
             for (int i = 0; i < charArray.Length; i++)
             {

@@ -27,19 +27,19 @@ public class ProxyConfiguration
     public override int GetHashCode() => 
         HashCode.Combine(Username, Password, Server, Port, IsSecure);
 
-    public static bool operator ==(ProxyConfiguration right, ProxyConfiguration left)
+    public static bool operator ==(ProxyConfiguration left, ProxyConfiguration right)
     {
         // A null left operand equals only null; otherwise Equals decides, and it returns false for
         // a null argument.
-        if (right is null)
-            return left is null;
+        if (left is null)
+            return right is null;
         else
-            return right.Equals(left);
+            return left.Equals(right);
     }
 
-    public static bool operator !=(ProxyConfiguration right, ProxyConfiguration left)
+    public static bool operator !=(ProxyConfiguration left, ProxyConfiguration right)
     {
-        return !(right == left);
+        return !(left == right);
     }
 
     public string ToChiselParam()

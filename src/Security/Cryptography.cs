@@ -45,11 +45,11 @@ internal class Cryptography
         var encrypted = memoryStream.ToArray();
 
         // ensure the initialization vector will be available for decryption
-        var iv = new byte[aesAlgorithm.IV.Length + encrypted.Length];
-        Array.ConstrainedCopy(aesAlgorithm.IV, 0, iv, 0, aesAlgorithm.IV.Length);
-        Array.ConstrainedCopy(encrypted, 0, iv, aesAlgorithm.IV.Length, encrypted.Length);
+        var output = new byte[aesAlgorithm.IV.Length + encrypted.Length];
+        Array.ConstrainedCopy(aesAlgorithm.IV, 0, output, 0, aesAlgorithm.IV.Length);
+        Array.ConstrainedCopy(encrypted, 0, output, aesAlgorithm.IV.Length, encrypted.Length);
 
-        return iv;
+        return output;
     }
 
     public static string Decrypt(byte[] value, string key)

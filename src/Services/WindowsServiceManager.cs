@@ -202,8 +202,8 @@ internal class WindowsServiceManager : IServiceManager
         // "FAILED" anywhere in the output gives Unknown, whatever the other lines say.
         if (value.Contains("FAILED", StringComparison.OrdinalIgnoreCase)) return ServiceState.Unknown;
         
-        var sanitizedOutput = value.Split('\n');
-        foreach (var line in sanitizedOutput)
+        var lines = value.Split('\n');
+        foreach (var line in lines)
         {
             if (line.Trim().StartsWith("STATE"))
             {
