@@ -91,8 +91,10 @@ public class ChiselTests
         manager.Refresh(proxy, new List<BridgeDefinition> { Bridge("one", chiselPort, 2, 3) });
         Assert.Equal(3, Started("one").Count);
 
-        System.Diagnostics.Process.GetProcessById(Started("one")[2]).Kill();
-        Assert.True(StandIns.WaitFor(() => !StandIns.IsRunning(Started("one")[2])));
+        // Waited for until reaped, so that the manager's own process object sees it ended too.
+        var ended = System.Diagnostics.Process.GetProcessById(Started("one")[2]);
+        ended.Kill();
+        Assert.True(ended.WaitForExit(30_000));
         manager.Refresh(new ProxyConfiguration { Server = "localhost", Port = proxy.Port }, new List<BridgeDefinition> { Bridge("one", chiselPort, 2, 3) });
         Assert.Equal(4, Started("one").Count);
 
