@@ -47,15 +47,13 @@ internal class AmsPollConfigResponse : JsonSerialize<AmsPollConfigResponse>
   /// <returns></returns>
   public BridgeConfiguration ToBridgeConfiguration()
   {
-    var rc = new BridgeConfiguration()
+    return new BridgeConfiguration()
     {
       AgentId = this.Id,
       AgentName = this.Name,
       Proxy = this.Proxy?.ToModel(),
       BridgeDefinitions = this.BridgeDefinitions.Select(b => { return b.ToModel(); }).ToList()
     };
-
-    return rc;
   }
 
   #endregion

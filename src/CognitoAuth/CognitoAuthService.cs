@@ -195,7 +195,7 @@ namespace EvveBex.IdentityBridge.Agent.CognitoAuth
             await Retry.ExecuteAsync(options, async () =>
             {
                 // call the change password command
-                ChangePasswordResponse result = await _cognitoClient.ChangePasswordAsync(request, cancellationToken).ConfigureAwait(false);
+                await _cognitoClient.ChangePasswordAsync(request, cancellationToken).ConfigureAwait(false);
             }, cancellationToken).ConfigureAwait(false);
 
             // The stored password is replaced only after the remote change succeeds, and it is

@@ -54,7 +54,7 @@ namespace EvveBex.IdentityBridge.Agent.CognitoAuth
             byte[] valueBytes = Encoding.UTF8.GetBytes(ClientSecret);
             using (var hmac = new HMACSHA256(valueBytes))
             {
-                byte[] message = Encoding.UTF8.GetBytes(Username + ClientId); ;
+                byte[] message = Encoding.UTF8.GetBytes(Username + ClientId);
                 byte[] hash = hmac.ComputeHash(message);
                 // 32-byte SHA-256 output encodes to a 44-character Base64 string.
                 return Convert.ToBase64String(hash);
