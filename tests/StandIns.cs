@@ -167,10 +167,8 @@ public sealed class AgentCopy : IDisposable
 
     public void Dispose()
     {
-        if (Directory.Exists(ServiceFolder))
-        {
-            StandIns.Start("sc.exe", Environment, "stop", "EvveBexBridgeManager").process.WaitForExit();
-        }
+        // The agent's stop waits until the service has ended, and with it its last save of the state.
+        if (Directory.Exists(ServiceFolder)) Run("stop");
         Directory.Delete(Folder, true);
     }
 }
