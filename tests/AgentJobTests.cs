@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using EvveBex.IdentityBridge.Agent.CognitoAuth;
+using EvveBex.IdentityBridge.Agent.Utilities;
 
 namespace EvveBex.IdentityBridge.Agent.Tests;
 
@@ -26,9 +27,9 @@ public class AgentJobTests : IClassFixture<CloudFixture>
 
         var (exitCode, output) = agent.Run("bogus");
 
-        Assert.Equal(1, exitCode);
+        Assert.Equal(ExitCode.InvalidArguments, exitCode);
         Assert.Contains("Usage:", output);
-        Assert.Equal(1, agent.Run("install").exitCode);
+        Assert.Equal(ExitCode.InvalidArguments, agent.Run("install").exitCode);
     }
 
     [Fact]
@@ -38,7 +39,7 @@ public class AgentJobTests : IClassFixture<CloudFixture>
 
         var (exitCode, output) = agent.Run("install", "NOT-A-CODE");
 
-        Assert.Equal(2, exitCode);
+        Assert.Equal(ExitCode.InstallFailed, exitCode);
         Assert.Contains("unknown registration code", output);
         Assert.False(File.Exists(Path.Combine(agent.Folder, "CognitoState.bin")));
         Assert.False(File.Exists(Path.Combine(agent.Folder, "AgentState.json")));
@@ -52,7 +53,7 @@ public class AgentJobTests : IClassFixture<CloudFixture>
 
         var (exitCode, output) = agent.Run("install", "DEMO-0001");
 
-        Assert.True(exitCode == 0, output);
+        Assert.True(exitCode == ExitCode.Success, output);
         Assert.True(File.Exists(Path.Combine(agent.Folder, "AgentState.json")));
         Assert.Contains("Running", agent.Run("status").output);
         Assert.True(StandIns.WaitFor(() => agent.ServiceLog.Contains("Changed the AWS Cognito password")), agent.ServiceLog);
@@ -60,7 +61,7 @@ public class AgentJobTests : IClassFixture<CloudFixture>
         Assert.Contains("Started chisel client bridge-1", agent.ServiceLog);
 
         // Stopped, the service has saved its state: the changed password and when it changed.
-        Assert.Equal(0, agent.Run("stop").exitCode);
+        Assert.Equal(ExitCode.Success, agent.Run("stop").exitCode);
         var key = AgentState.Load(Path.Combine(agent.Folder, "AgentState.json")).UniqueKey;
         var state = CognitoState.Load(key, Path.Combine(agent.Folder, "CognitoState.bin"));
         Assert.True(state.Connection.LastPasswordChange > DateTime.UtcNow.AddMinutes(-5));
@@ -72,7 +73,7 @@ public class AgentJobTests : IClassFixture<CloudFixture>
     {
         _cloud.SetData("tokenLifetime", 60);
         using var agent = new AgentCopy(_cloud.Url);
-        Assert.Equal(0, agent.Run("install", "DEMO-0001").exitCode);
+        Assert.Equal(ExitCode.Success, agent.Run("install", "DEMO-0001").exitCode);
 
         Assert.True(StandIns.WaitFor(() => agent.ServiceLog.Contains("Changed the AWS Cognito password")), agent.ServiceLog);
         Assert.Contains("Refreshed AWS Cognito auth token using cognito oauth", agent.ServiceLog);
@@ -89,13 +90,13 @@ public class AgentJobTests : IClassFixture<CloudFixture>
     public void UninstallDeletesTheServiceTheStoredStateAndTheAgent()
     {
         using var agent = new AgentCopy(_cloud.Url);
-        Assert.Equal(0, agent.Run("install", "DEMO-0001").exitCode);
+        Assert.Equal(ExitCode.Success, agent.Run("install", "DEMO-0001").exitCode);
         Assert.True(StandIns.WaitFor(() => agent.ServiceLog.Contains("Started chisel client")), agent.ServiceLog);
         var chisel = int.Parse(Regex.Match(agent.ServiceLog, @"Started chisel client bridge-1 \(process (\d+)\)").Groups[1].Value);
 
         var (exitCode, output) = agent.Run("uninstall");
 
-        Assert.True(exitCode == 0, output);
+        Assert.True(exitCode == ExitCode.Success, output);
         Assert.False(File.Exists(Path.Combine(agent.Folder, "CognitoState.bin")));
         Assert.False(Directory.Exists(agent.ServiceFolder));
         Assert.False(StandIns.IsRunning(chisel));
